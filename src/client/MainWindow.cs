@@ -62,7 +62,6 @@ public sealed class MainWindow : Window {
         core.FaviconChanged += async (_, _) => await SymbolAsync();
         core.NavigationCompleted += (_, _) => MeldeUpdate();
         core.Navigate(_startPfad is null ? AppInfo.ServerUrl : new Uri(AppInfo.Server, _startPfad).ToString());
-        _startPfad = null;
     }
 
     /// <summary>Öffnet einen Pfad wie <c>/calendar</c> auf dem Server in diesem Fenster.</summary>
