@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.UI.Notifications;
-using DesktopToast = Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder;
 
 namespace Velralin.Desktop;
 
@@ -54,7 +53,7 @@ public sealed class Toasts
             {
                 var a = ToastArguments.Parse(e.Argument);
                 a.TryGetValue("url", out var url);
-                url = string.IsNullOrEmpty(url) ? "/" : url!;
+                url = string.IsNullOrEmpty(url) ? "/" : url;
 
                 // Zwei Knöpfe: Öffnen (Standard) und „Ich nehme teil" direkt aus der Mitteilung.
                 if (a.TryGetValue("aktion", out var aktion) && aktion == "teilnehmen"
@@ -66,7 +65,7 @@ public sealed class Toasts
                 }
                 else
                 {
-                    Oeffnen?.Invoke(url!);
+                    Oeffnen?.Invoke(url);
                 }
             }
             catch (Exception ex)
@@ -86,7 +85,7 @@ public sealed class Toasts
     {
         try
         {
-            var b = new DesktopToast()
+            var b = new ToastContentBuilder()
                 .AddArgument("aktion", "oeffnen")
                 .AddArgument("url", n.Url)
                 .AddText(n.Titel)
@@ -126,7 +125,7 @@ public sealed class Toasts
     {
         try
         {
-            new DesktopToast().AddText(titel).AddText("Du nimmst teil.").Show(t =>
+            new ToastContentBuilder().AddText(titel).AddText("Du nimmst teil.").Show(t =>
             {
                 if (!string.IsNullOrEmpty(tag)) t.Tag = tag.Length <= 64 ? tag : tag[^64..];
                 t.Group = "velralin";
@@ -141,15 +140,15 @@ public sealed class Toasts
     {
         if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(AppInfo.Server, url, out var u)
             || u.Scheme is not ("http" or "https")) return null;
-        var x = new Uri(AppInfo.Server, u.PathAndQuery); // Mitteilungsbild nie von einem fremden Host
+        var quelle = new Uri(AppInfo.Server, u.PathAndQuery); // Mitteilungsbild nie von einem fremden Host
         try
         {
-            var name = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(x.ToString()))).Substring(0, 20);
+            var name = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(quelle.ToString()))).Substring(0, 20);
 
             var vorhanden = Directory.GetFiles(_ordner, name + ".*").FirstOrDefault();
             if (vorhanden != null) return vorhanden;
 
-            using var req = new HttpRequestMessage(HttpMethod.Get, x);
+            using var req = new HttpRequestMessage(HttpMethod.Get, quelle);
             var cookie = await _cookie();
             if (cookie is { Length: > 0 }) req.Headers.Add("Cookie", cookie);
 
