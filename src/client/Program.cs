@@ -30,9 +30,9 @@ public static class Program {
             erste = true;
         }
 
-        var startUrl = Array.IndexOf(args, "--oeffne");
-        string? url = startUrl >= 0 && startUrl + 1 < args.Length && args[startUrl + 1].StartsWith('/')
-            ? args[startUrl + 1]
+        var stelle = Array.IndexOf(args, "--oeffne");
+        string? url = stelle >= 0 && stelle + 1 < args.Length && args[stelle + 1].StartsWith('/')
+            ? args[stelle + 1]
             : null;
 
         if (!erste) {
